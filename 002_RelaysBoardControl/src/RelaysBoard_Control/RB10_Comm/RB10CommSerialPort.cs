@@ -1,0 +1,329 @@
+using FTDI_Handler;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO.Ports;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+
+namespace RelaysBoard_Control.RB10_Comm
+{
+    public class RB10CommSerialPort : IRB10Comm, INotifyPropertyChanged
+    {
+        private object rxsync = 1;
+        private List<byte> rxqueue;
+        // com port
+        private SerialPort _serialPort;
+        private ConnectionState 
+            _connState = ConnectionState.Disconected;
+
+        private ConnectionState
+            _connStateLast = ConnectionState.Disconected;
+
+        private Timer _tmrSerialPortCheck;
+
+        // thread for serial listen
+        private Thread _tSerialRead;
+
+        public bool IsTargetConnected
+        {
+            get
+            {
+                // Reflects the port itself, not the state tracked by the poll timer.
+                return _serialPort.IsOpen;
+            }
+        }
+
+        private string _connectedDescription;
+        public string ConnectedDescription
+        {
+            get { return _connectedDescription; }
+            set 
+            {
+                if (_connectedDescription != value)
+                {
+                    _connectedDescription = value;
+                    OnPropertyChanged("ConnectedDescription");
+                }
+            }
+        }
+
+        public bool Connect(string s)
+        {
+            throw new NotImplementedException();
+        }
+
+        public string ConnectedSN
+        {
+            get
+            {
+                return string.Empty;
+            }
+
+            set
+            {
+                throw new NotImplementedException();
+            }
+        }
+
+        public bool Started { get; private set; }
+
+        public FTDI_Handler.FTD2XX_Constants.BAUDRATE Baud
+        {
+            set
+            {
+                _serialPort.BaudRate = (int)value;
+            }
+        }
+
+        public FTD2XX_NET.FTDI Ftdi
+        {
+            get
+            {
+                return null;
+            }
+        }
+
+        public event EventHandler<ConnectionState> ConnectionStateChanged;
+        public event EventHandler<string> SerialReadFailed;
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>
+        /// Used as the COM port name, both to set PortName and to match the available ports.
+        /// </summary>
+        public string TargetDescrFilter { private get; set; } = string.Empty;
+
+        public RB10CommSerialPort()
+        {
+            rxqueue = new List<byte>();
+            _serialPort = new SerialPort();
+            _serialPort.Handshake = Handshake.None;
+            _serialPort.DataBits = 8;
+            _serialPort.Parity = Parity.None;
+            _serialPort.StopBits = StopBits.One;
+            _serialPort.ReadTimeout = 1000;
+            _serialPort.WriteTimeout = 1000;
+        }
+
+        public void AutoConnect()
+        {
+            _serialPort.PortName = TargetDescrFilter.ToUpper();
+
+            // The first check runs immediately, then once every 1000 ms.
+            _tmrSerialPortCheck = new Timer(serialPortAutoCheck_Tick, null, 0, 1000);
+
+        }
+
+        private void serialPortAutoCheck_Tick(object state)
+        {
+            // Stops the timer while this tick runs so a slow Open cannot overlap the next tick; it
+            // is rearmed at the end.
+            _tmrSerialPortCheck.Change(Timeout.Infinite, Timeout.Infinite);
+
+            switch (_connState)
+            {
+                case ConnectionState.Connected:
+                    if (!_serialPort.IsOpen)
+                    {
+                        ConnectedDescription = "NOT CONNECTED";
+                        _connState = ConnectionState.Disconected;
+                    }
+                    break;
+
+                case ConnectionState.Disconected:
+                    // Opens only when the configured name is among the ports present, compared
+                    // case-insensitively, e.g. "com3" matches "COM3".
+                    if (!SerialPort.GetPortNames().Any(x => x.ToUpper().Equals(TargetDescrFilter.ToUpper())))
+                        break;
+
+                    try
+                    {
+                        _serialPort.Open();
+
+                        if (_serialPort.IsOpen)
+                        {
+                            ConnectedDescription = _serialPort.PortName;
+                            _connState = ConnectionState.Connected;
+                        }
+                    }
+                    catch { }
+                    break;
+            }
+
+            // Raises ConnectionStateChanged only when the state differs from the last one
+            // reported, not on every tick.
+            if (_connStateLast != _connState)
+            {
+                OnConnectionStateChanged(_connState);
+                _connStateLast = _connState;
+            }
+            // Rearms the one-second poll. The exit paths above use break rather than return, so
+            // this always runs.
+            _tmrSerialPortCheck.Change(1000, 1000);
+        }
+
+        public void Disconnect()
+        {
+            // Stops polling first so a pending tick cannot reopen the port.
+            _tmrSerialPortCheck.Change(Timeout.Infinite, Timeout.Infinite);
+            _serialPort.Close();
+            ConnectedDescription = "NOT CONNECTED";
+            OnConnectionStateChanged(ConnectionState.Disconected);
+        }
+
+        public bool GetTargets(out List<TargetInfo> targetlist)
+        {
+            throw new NotImplementedException();
+        }
+
+        public RB10RecvStatus ReadMessage(out RB10RecvMSG message)
+        {
+            message = new RB10RecvMSG();
+
+            lock (rxsync)
+            {
+                try
+                {
+                    if (rxqueue.Count == 0)
+                        return RB10RecvStatus.Msg_QueueEmpty;
+
+                    int x = 0;
+
+                    // Frames always start at the head of the queue (x is 0) and end at the first
+                    // terminator byte.
+                    int y = rxqueue.IndexOf(RB10PacketConst.Terminator, x);
+
+                    if (y == -1)
+
+                        return RB10RecvStatus.Msg_QueueEmpty;
+
+                    // The length includes the terminator; a terminator at index 4 gives a 5-byte
+                    // message.
+                    int len = y - x + 1;
+                    byte[] msg = new byte[len];
+
+                    if (x >= 0 && y > 0)
+                    {
+                        if (len < RB10PacketConst.MinimalPacketLength)
+                            return RB10RecvStatus.Msg_ToShort;
+
+                        if (len > RB10PacketConst.MaximumPacketLength)
+                            return RB10RecvStatus.Msg_ToLong;
+
+
+                        rxqueue.CopyTo(x, msg, 0, len);
+                        // Drops the consumed bytes, terminator included, so the next call starts
+                        // at the following frame.
+                        rxqueue.RemoveRange(0, x + len);
+                    }
+                    message.Data = Encoding.ASCII.GetString(msg);
+                    message.Timestamp = DateTime.Now;
+                    return RB10RecvStatus.Msg_OK;
+
+                }
+                catch
+                {
+                    // Any exception while parsing is reported as a status instead of being thrown
+                    // to the caller.
+                    return RB10RecvStatus.Msg_IllegalOperation;
+                }
+            }
+        }
+
+        public void Start()
+        {
+            if (Started)
+                return;
+
+            // Drops bytes left from an earlier session so old partial frames do not join new data.
+            rxqueue.Clear();
+
+            // SerialPort throws here unless the port is already open.
+            _serialPort.DiscardInBuffer();
+            _serialPort.DiscardOutBuffer();
+
+            _tSerialRead = new Thread(serialReadThread);
+            // Set before the thread starts so its loop condition holds on the first check.
+            Started = true;
+            _tSerialRead.Start();
+        }
+
+        public void Stop()
+        {
+            // Only clears the flag; the reader thread exits at its next loop check.
+            Started = false;
+        }
+
+        public FTDI_CommExitCodes Write(byte[] tx)
+        {
+            try
+            {
+                _serialPort.Write(tx, 0, tx.Length);
+
+            }
+            catch
+            {
+                return FTDI_CommExitCodes.FT_DATASEND_ERROR;
+            }
+
+            return FTDI_CommExitCodes.FT_OK;
+        }
+
+        // incoming characters thread
+        private void serialReadThread()
+        {
+            byte[] rxbuffer = new byte[0];
+
+            try
+            {
+                // check for flag
+                while (Started && _serialPort.IsOpen)
+                    {
+                        // how many bytes are in buffer?
+                        rxbuffer = new byte[_serialPort.BytesToRead];
+
+                        if(rxbuffer.Length > 0)
+                            _serialPort.Read(rxbuffer, 0, rxbuffer.Length);
+
+                        // Shares rxsync with ReadMessage so appends never interleave with frame
+                        // removal.
+                        lock (rxsync)
+                        {
+                            if (rxbuffer.Length > 0)
+                                rxqueue.AddRange(rxbuffer);
+                        }
+                    }
+
+            }
+            catch (Exception e)
+            {
+                // Any read error ends the thread. The handler runs on this background thread.
+                OnSerialReadFailed("serialReadThread: " + e.Message);
+            }
+        }
+
+        private void OnSerialReadFailed(string e)
+        {
+            EventHandler<string> handler = SerialReadFailed;
+            if (handler != null) { handler(this, e); }
+        }
+
+        private void OnConnectionStateChanged(ConnectionState e)
+        {
+            EventHandler<ConnectionState> handler = ConnectionStateChanged;
+            if (handler != null) { handler(this, e); }
+        }
+
+        protected virtual void OnPropertyChanged(string propertyName)
+        {
+            PropertyChangedEventHandler handler = this.PropertyChanged;
+            if (handler != null)
+            {
+                var e = new PropertyChangedEventArgs(propertyName);
+                handler(this, e);
+            }
+        }
+    }
+}
