@@ -17,10 +17,10 @@ namespace RelaysBoard_Control.RB10_Comm
         // com port
         private SerialPort _serialPort;
         private ConnectionState 
-            _connState = ConnectionState.Disconected;
+            _connState = ConnectionState.Disconnected;
 
         private ConnectionState
-            _connStateLast = ConnectionState.Disconected;
+            _connStateLast = ConnectionState.Disconnected;
 
         private Timer _tmrSerialPortCheck;
 
@@ -128,11 +128,11 @@ namespace RelaysBoard_Control.RB10_Comm
                     if (!_serialPort.IsOpen)
                     {
                         ConnectedDescription = "NOT CONNECTED";
-                        _connState = ConnectionState.Disconected;
+                        _connState = ConnectionState.Disconnected;
                     }
                     break;
 
-                case ConnectionState.Disconected:
+                case ConnectionState.Disconnected:
                     // Opens only when the configured name is among the ports present, compared
                     // case-insensitively, e.g. "com3" matches "COM3".
                     if (!SerialPort.GetPortNames().Any(x => x.ToUpper().Equals(TargetDescrFilter.ToUpper())))
@@ -170,7 +170,7 @@ namespace RelaysBoard_Control.RB10_Comm
             _tmrSerialPortCheck.Change(Timeout.Infinite, Timeout.Infinite);
             _serialPort.Close();
             ConnectedDescription = "NOT CONNECTED";
-            OnConnectionStateChanged(ConnectionState.Disconected);
+            OnConnectionStateChanged(ConnectionState.Disconnected);
         }
 
         public bool GetTargets(out List<TargetInfo> targetlist)
@@ -179,6 +179,14 @@ namespace RelaysBoard_Control.RB10_Comm
         }
 
         public RB10RecvStatus ReadMessage(out RB10RecvMSG message)
+        {
+            return ReadMessage(rxqueue, rxsync, out message);
+        }
+
+        /// <summary>
+        /// Takes the first packet from a link's receive queue; RB10CommD2XX frames its queue here too.
+        /// </summary>
+        internal static RB10RecvStatus ReadMessage(List<byte> rxqueue, object rxsync, out RB10RecvMSG message)
         {
             message = new RB10RecvMSG();
 
@@ -265,10 +273,10 @@ namespace RelaysBoard_Control.RB10_Comm
             }
             catch
             {
-                return FTDI_CommExitCodes.FT_DATASEND_ERROR;
+                return FTDI_CommExitCodes.ERR_WRITE;
             }
 
-            return FTDI_CommExitCodes.FT_OK;
+            return FTDI_CommExitCodes.SUCCESS;
         }
 
         // incoming characters thread

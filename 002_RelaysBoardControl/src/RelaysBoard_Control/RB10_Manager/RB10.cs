@@ -2,7 +2,6 @@ using FTD2XX_NET;
 using FTDI_Handler;
 using RelaysBoard_Control.DataEntities;
 using RelaysBoard_Control.RB10_Comm;
-using RelaysBoard_Control.SerialPortManager;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -531,7 +530,7 @@ namespace RelaysBoard_Control.RB10_Manager
 
                 // Encoding.ASCII sends any character of PacketData outside ASCII as '?'.
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -587,7 +586,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -637,7 +636,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -685,7 +684,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -733,7 +732,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -781,7 +780,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -832,7 +831,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -880,7 +879,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -928,7 +927,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -976,7 +975,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -1024,7 +1023,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -1072,7 +1071,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;
@@ -1120,7 +1119,7 @@ namespace RelaysBoard_Control.RB10_Manager
                 FTDI_CommExitCodes retcode;
 
                 retcode = _rb10communication.Write(Encoding.ASCII.GetBytes(outpacket.PacketData));
-                if (retcode != FTDI_CommExitCodes.Ok)
+                if (retcode != FTDI_CommExitCodes.SUCCESS)
                 {
                     LastError = "FTDI error: " + retcode.ToString();
                     return false;

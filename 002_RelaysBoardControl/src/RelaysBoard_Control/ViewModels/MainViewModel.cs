@@ -169,7 +169,7 @@ namespace RelaysBoard_Control.ViewModels
             // Init
             TargetSelWndVisibility = Visibility.Hidden;
             ConnectedImage = new BitmapImage(new Uri("pack://application:,,,/;component/Img/Usboff.png"));
-            // Uses the same grey look as the NothingFound and Disconnected states.
+            // Uses the same grey look as the NotConnected and Disconnected states.
             ConnectedDscrForeground = (SolidColorBrush)new BrushConverter().ConvertFrom("#FFC2C2C2");
             ConnectedFontWeight = System.Windows.FontWeights.Normal;
             // Windows root folder
@@ -607,7 +607,7 @@ namespace RelaysBoard_Control.ViewModels
         {
             try
             {
-                DirectoryInfo folder = new DirectoryInfo(Constants.TortetoDir);
+                DirectoryInfo folder = new DirectoryInfo(Constants.SystartDir);
                 if (!folder.Exists)
                 {
                     // First create
@@ -666,7 +666,7 @@ namespace RelaysBoard_Control.ViewModels
             if (Options.COMmodeEnabled)
             {
                 _rb10 = new RelaysBoard_Control.RB10_Manager.RB10(RelaysBoard_Control.DataEntities.SerialConnectionType.VCOM);
-                _rb10.Baud = FTD2XX_Constants.BAUDRATE.BAUD_115200;
+                _rb10.Baud = FTD2XX_Constants.BAUDRATE.Baud115200;
                 // Handlers are attached before AutoConnect so that state changes raised during the
                 // connect attempt are delivered.
                 _rb10.ConnectionStateChanged += _ftdiHandler_ConnectionStateChanged;
@@ -677,8 +677,8 @@ namespace RelaysBoard_Control.ViewModels
             }
             else
             {
-                _rb10 = new RelaysBoard_Control.RB10_Manager.RB10(RelaysBoard_Control.DataEntities.SerialConnectionType.D2XX);
-                _rb10.Baud = FTD2XX_Constants.BAUDRATE.BAUD_115200;
+                _rb10 = new RelaysBoard_Control.RB10_Manager.RB10(RelaysBoard_Control.DataEntities.SerialConnectionType.FTDI);
+                _rb10.Baud = FTD2XX_Constants.BAUDRATE.Baud115200;
                 _rb10.ConnectionStateChanged += _ftdiHandler_ConnectionStateChanged;
                 _rb10.CommunicationFailed += _rb10_CommunicationFailed;
                 _rb10.McuRebooted += _rb10_McuRebooted;
@@ -787,7 +787,7 @@ namespace RelaysBoard_Control.ViewModels
                             PanelSubMessage = "A new USB device is recognized. Please wait...";
                             PanelLoading = true;
                             break;
-                        case ConnectionState.NothingFound:
+                        case ConnectionState.NotConnected:
                             PanelLoading = false;
                             StatusMsgCaption = "USB connection";
                             StatusMsgText = "No RelayBoard is detected.";
@@ -810,7 +810,7 @@ namespace RelaysBoard_Control.ViewModels
                             ConnectedDscrForeground = (SolidColorBrush)new BrushConverter().ConvertFrom("#FFC2C2C2");
                             ConnectedFontWeight = FontWeights.Normal;
                             break;
-                        case ConnectionState.ConnectionFailed:
+                        case ConnectionState.Error:
                             PanelLoading = false;
                             StatusMsgCaption = "USB connection";
                             StatusMsgText = "Connection error. Please Plug-out the board";
@@ -819,7 +819,7 @@ namespace RelaysBoard_Control.ViewModels
                             break;
                         // The user picks a board in the selection window, and
                         // Execute_ConnectTargetCMD then connects by its serial number.
-                        case ConnectionState.MultipleFound:
+                        case ConnectionState.ToManyConnected:
 
                             // Wait for the choice among the available boards
                             PanelLoading = false;

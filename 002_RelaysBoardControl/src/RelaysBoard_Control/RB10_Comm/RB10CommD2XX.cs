@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using FTDI_Handler;
+
+namespace RelaysBoard_Control.RB10_Comm
+{
+    /// <summary>
+    /// The link over FTDI's D2XX driver. FTDIHandler connects and writes; a reader thread moves the
+    /// received bytes into a queue, which ReadMessage frames as RB10CommSerialPort does.
+    /// </summary>
+    public class RB10CommD2XX : FTDIHandler, IRB10Comm
+    {
+        private readonly object _rxsync = new object();
+        private readonly List<byte> _rxqueue = new List<byte>();
+
+        public event EventHandler<string> SerialReadFailed;
+
+        public bool Started { get; private set; }
+
+        public void Start()
+        {
+            if (Started)
+                return;
+
+            // Drops bytes left from an earlier session so old partial frames do not join new data.
+            lock (_rxsync)
+                _rxqueue.Clear();
+
+            Started = true;
+            new Thread(readThread) { IsBackground = true }.Start();
+        }
+
+        public void Stop()
+        {
+            // The reader thread exits at its next loop check.
+            Started = false;
+        }
+
+        public RB10RecvStatus ReadMessage(out RB10RecvMSG message)
+        {
+            return RB10CommSerialPort.ReadMessage(_rxqueue, _rxsync, out message);
+        }
+
+        private void readThread()
+        {
+            byte[] rx = new byte[0];
+
+            while (Started)
+            {
+                if (Read(ref rx) != FTDI_CommExitCodes.SUCCESS)
+                {
+                    // A read that fails after Stop (the handle closing) is not reported.
+                    if (Started)
+                    {
+                        Started = false;
+                        SerialReadFailed?.Invoke(this, "readThread: FTDI read failed");
+                    }
+                    return;
+                }
+
+                if (rx.Length == 0)
+                {
+                    // Nothing came: wait a millisecond instead of holding a core.
+                    Thread.Sleep(1);
+                    continue;
+                }
+
+                lock (_rxsync)
+                    _rxqueue.AddRange(rx);
+            }
+        }
+    }
+}
