@@ -24,3 +24,18 @@ namespace RelaysBoard_Control
     }
 
 }
+
+namespace RelaysBoard_Control.Views
+{
+    /// <summary>
+    /// The full view of the main window, bound to the MainViewModel.
+    /// </summary>
+    public partial class FullContent : System.Windows.Controls.UserControl
+    {
+        public FullContent(ViewModels.MainViewModel mvm)
+        {
+            InitializeComponent();
+            DataContext = mvm;
+        }
+    }
+}
