@@ -13,6 +13,7 @@ namespace RelaysBoard_Control.RB10_Comm
     {
         private readonly object _rxsync = new object();
         private readonly List<byte> _rxqueue = new List<byte>();
+        private Thread _tRead;
 
         public event EventHandler<string> SerialReadFailed;
 
@@ -23,12 +24,18 @@ namespace RelaysBoard_Control.RB10_Comm
             if (Started)
                 return;
 
+            // The reader of an earlier session ends first, so two readers never share the bytes; a
+            // restart from its own SerialReadFailed handler does not wait for itself.
+            if (_tRead != null && _tRead != Thread.CurrentThread)
+                _tRead.Join();
+
             // Drops bytes left from an earlier session so old partial frames do not join new data.
             lock (_rxsync)
                 _rxqueue.Clear();
 
             Started = true;
-            new Thread(readThread) { IsBackground = true }.Start();
+            _tRead = new Thread(readThread) { IsBackground = true };
+            _tRead.Start();
         }
 
         public void Stop()
