@@ -145,13 +145,23 @@ namespace RelaysBoard.Tests
         [Fact]
         public void Unplugging_stops_the_communication()
         {
+            // Restarts the queue as MainViewModel._rb10_CommunicationFailed does.
+            _rb10.CommunicationFailed += (s, e) => { Thread.Sleep(20); _rb10.StartCommunication(); };
             RB10Board board = PlugAndConnect();
 
             UsbBus.Unplug(board);
 
+            string failure;
+            Assert.True(_failures.TryTake(out failure, TimeSpan.FromSeconds(2)));
             Assert.Equal(ConnectionState.Disconnected, FTDIHandlerTests.Next(_states));
             Assert.False(_rb10.IsTargetConnected);
             Assert.False(_rb10.SetRelay(1, RB10_STATE.ON));
+            Assert.False(_failures.TryTake(out failure, TimeSpan.FromSeconds(1)));
+
+            UsbBus.Plug("Relay-Board-RDP", "RB001");
+            Assert.Equal(ConnectionState.Connecting, FTDIHandlerTests.Next(_states));
+            Assert.Equal(ConnectionState.Connected, FTDIHandlerTests.Next(_states));
+            Assert.True(_rb10.SetRelay(1, RB10_STATE.ON));
         }
 
         [Fact]

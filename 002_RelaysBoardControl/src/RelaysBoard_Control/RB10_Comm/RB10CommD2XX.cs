@@ -57,12 +57,11 @@ namespace RelaysBoard_Control.RB10_Comm
             {
                 if (Read(ref rx) != FTDI_CommExitCodes.SUCCESS)
                 {
-                    // A read that fails after Stop (the handle closing) is not reported.
+                    // A read that fails after Stop (the handle closing) is not reported. Started stays
+                    // set, as RB10CommSerialPort leaves it, so a restart from the SerialReadFailed
+                    // handler starts no second reader; Stop clears it on Disconnected.
                     if (Started)
-                    {
-                        Started = false;
                         SerialReadFailed?.Invoke(this, "readThread: FTDI read failed");
-                    }
                     return;
                 }
 
