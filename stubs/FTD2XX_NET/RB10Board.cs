@@ -1,6 +1,5 @@
 // STAND-IN for an RB10 relay board behind its FTDI chip: the relay-board firmware and the STM32 system
-// bootloader, as ../shared/rb10-protocol.md describes what travels over the link. Written from that
-// description; tests read and change the board through its public members.
+// bootloader, as each talks over the link; tests read and change the board through its public members.
 using System;
 using System.Collections.Generic;
 using System.Linq;
