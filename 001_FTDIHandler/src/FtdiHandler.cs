@@ -223,9 +223,11 @@ namespace FTDI_Handler
             _ftdiDeviceCountlast = 10000000;
             // The sentinel count set above differs from any real device count. The first tick
             // therefore sees the count as changed and, from Disconnected, moves to Connecting when
-            // any device is present. Due time 0 runs that check at once on a thread-pool thread,
-            // so events from polling are raised there, not on the caller's thread.
-            _tmrFTDIcheck = new Timer(ftdiAutoCheck, null, 0, 1000) ; //check every seconds
+            // any device is present. The timer is armed only once the field holds it, since each
+            // check uses the field; the first check then runs at once on a thread-pool thread, so
+            // events from polling are raised there, not on the caller's thread.
+            _tmrFTDIcheck = new Timer(ftdiAutoCheck, null, Timeout.Infinite, 1000);
+            _tmrFTDIcheck.Change(0, 1000) ; //check every seconds
         }
 
         private uint _ftdiDeviceCountlast;
@@ -518,9 +520,13 @@ namespace FTDI_Handler
             {
                 case ConnectionState.Connected:
                     // Querying the device here also refreshes ConnectedSN and ConnectedDescription
-                    // when it is still there.
+                    // when it is still there. A device that is gone has its handle closed, so the
+                    // open on its return does not leave the old one behind.
                     if (!IsTargetConnected)
+                    {
                         _connState = ConnectionState.Disconnected;
+                        Ftdi.Close();
+                    }
                     break;
 
                 case ConnectionState.Connecting:
