@@ -10,6 +10,7 @@ using FTDI_Handler;
 using Helpers;
 using RelaysBoard_Control;
 using RelaysBoard_Control.DataEntities;
+using RelaysBoard_Control.RB10_Comm;
 using RelaysBoard_Control.RB10_Manager;
 using Xunit;
 
@@ -183,6 +184,34 @@ namespace RelaysBoard.Tests
 
             _rb10.StartCommunication();
             Assert.True(_rb10.SetEVT(RB10_STATE.ON));
+        }
+
+        [Fact]
+        public void A_frame_of_the_wrong_length_is_dropped()
+        {
+            RB10Board board = UsbBus.Plug("Relay-Board-RDP", "RB001");
+            RB10CommD2XX link = new RB10CommD2XX { TargetDescrFilter = Constants.FTDI_PROGRAMMER_USBDESCTIPTION };
+            Assert.True(link.Connect());
+            link.Start();
+
+            board.Send("REL:1\n\nREL:1:ON:\n");
+
+            RB10RecvMSG message;
+            Assert.Equal(RB10RecvStatus.Msg_ToShort, NextMessage(link, out message));
+            Assert.Equal(RB10RecvStatus.Msg_ToShort, NextMessage(link, out message));
+            Assert.Equal(RB10RecvStatus.Msg_OK, NextMessage(link, out message));
+            Assert.Equal("REL:1:ON:\n", message.Data);
+            link.Stop();
+            link.Disconnect();
+        }
+
+        private static RB10RecvStatus NextMessage(IRB10Comm link, out RB10RecvMSG message)
+        {
+            RB10RecvStatus status;
+            Stopwatch waited = Stopwatch.StartNew();
+            while ((status = link.ReadMessage(out message)) == RB10RecvStatus.Msg_QueueEmpty && waited.ElapsedMilliseconds < 2000)
+                Thread.Sleep(10);
+            return status;
         }
 
         [Fact]

@@ -212,19 +212,18 @@ namespace RelaysBoard_Control.RB10_Comm
                     int len = y - x + 1;
                     byte[] msg = new byte[len];
 
-                    if (x >= 0 && y > 0)
+                    if (x >= 0 && y >= 0)
                     {
+                        rxqueue.CopyTo(x, msg, 0, len);
+                        // Drops the consumed bytes, terminator included, so the next call starts
+                        // at the following frame, also after a frame of the wrong length.
+                        rxqueue.RemoveRange(0, x + len);
+
                         if (len < RB10PacketConst.MinimalPacketLength)
                             return RB10RecvStatus.Msg_ToShort;
 
                         if (len > RB10PacketConst.MaximumPacketLength)
                             return RB10RecvStatus.Msg_ToLong;
-
-
-                        rxqueue.CopyTo(x, msg, 0, len);
-                        // Drops the consumed bytes, terminator included, so the next call starts
-                        // at the following frame.
-                        rxqueue.RemoveRange(0, x + len);
                     }
                     message.Data = Encoding.ASCII.GetString(msg);
                     message.Timestamp = DateTime.Now;
