@@ -23,6 +23,8 @@ namespace RelaysBoard_Control.RB10_Comm
             _connStateLast = ConnectionState.Disconnected;
 
         private Timer _tmrSerialPortCheck;
+        // Set by AutoConnect, cleared by Disconnect; a tick rearms the timer only while it is set.
+        private bool _polling;
 
         // thread for serial listen
         private Thread _tSerialRead;
@@ -111,8 +113,11 @@ namespace RelaysBoard_Control.RB10_Comm
         {
             _serialPort.PortName = TargetDescrFilter.ToUpper();
 
-            // The first check runs immediately, then once every 1000 ms.
-            _tmrSerialPortCheck = new Timer(serialPortAutoCheck_Tick, null, 0, 1000);
+            // Armed only once the field holds the timer, which each tick uses; the first check then
+            // runs immediately, then once every 1000 ms.
+            _polling = true;
+            _tmrSerialPortCheck = new Timer(serialPortAutoCheck_Tick, null, Timeout.Infinite, 1000);
+            _tmrSerialPortCheck.Change(0, 1000);
 
         }
 
@@ -159,15 +164,21 @@ namespace RelaysBoard_Control.RB10_Comm
                 OnConnectionStateChanged(_connState);
                 _connStateLast = _connState;
             }
-            // Rearms the one-second poll. The exit paths above use break rather than return, so
-            // this always runs.
-            _tmrSerialPortCheck.Change(1000, 1000);
+            // Rearms the one-second poll, unless Disconnect stopped it while this tick ran. The exit
+            // paths above use break rather than return, so this always runs.
+            lock (_tmrSerialPortCheck)
+                if (_polling)
+                    _tmrSerialPortCheck.Change(1000, 1000);
         }
 
         public void Disconnect()
         {
-            // Stops polling first so a pending tick cannot reopen the port.
-            _tmrSerialPortCheck.Change(Timeout.Infinite, Timeout.Infinite);
+            // Stops polling first so a pending or running tick cannot reopen the port.
+            lock (_tmrSerialPortCheck)
+            {
+                _polling = false;
+                _tmrSerialPortCheck.Change(Timeout.Infinite, Timeout.Infinite);
+            }
             _serialPort.Close();
             ConnectedDescription = "NOT CONNECTED";
             OnConnectionStateChanged(ConnectionState.Disconnected);
