@@ -167,7 +167,11 @@ namespace RelaysBoard_Control
                                 RB10.StopCommunication();
                                 _stm_flasher.UploadFirmwareAsync();
 							}
+							else
+								throw new InvalidOperationException("The firmware does not fit the relay board, or its link cannot be set for the bootloader");
 						}
+						else
+							throw new InvalidDataException("The firmware file holds no firmware");
 					}
 				}
 			}
