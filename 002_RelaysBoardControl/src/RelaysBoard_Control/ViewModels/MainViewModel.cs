@@ -285,11 +285,14 @@ namespace RelaysBoard_Control.ViewModels
         }
 
         /// <summary>
-        /// SelectedTarget must be set before this runs. The selection window is hidden before
-        /// connecting.
+        /// Without a SelectedTarget the selection window stays open for the choice. The selection
+        /// window is hidden before connecting.
         /// </summary>
         public void Execute_ConnectTargetCMD(object obj)
         {
+            if (SelectedTarget == null)
+                return;
+
             TargetSelWndVisibility = Visibility.Hidden;
 
             _rb10.Connect(SelectedTarget.SN);
