@@ -421,6 +421,11 @@ namespace RelaysBoard_Control.RB10_Manager
         /// Get calls.
         /// </summary>
         private object _queuesync = 1;
+
+        /// <summary>
+        /// Held by the running tick, so two ticks never read the link together.
+        /// </summary>
+        private readonly object _ticksync = new object();
         
         /// <summary>
         /// Returns the live list, not a copy. The timer thread changes it while holding _queuesync.
@@ -1155,8 +1160,9 @@ namespace RelaysBoard_Control.RB10_Manager
         public void StartCommunication()
         {
             // Discards packets and Counts from an earlier session before the first tick of this
-            // one.
-            _rb10_recv_packetlist.Clear();
+            // one, under the lock, as a Set or Get call may be reading the list.
+            lock (_queuesync)
+                _rb10_recv_packetlist.Clear();
  
             // A due time of 0 fires the first tick at once; after that the timer fires every
             // Constants.UsbPollingInterval milliseconds.
@@ -1176,52 +1182,62 @@ namespace RelaysBoard_Control.RB10_Manager
 
         /// <summary>
         /// Drains every message waiting in the link on each tick. System.Threading.Timer callbacks
-        /// run on thread-pool threads and do not wait for an earlier callback to finish.
+        /// run on thread-pool threads and do not wait for an earlier callback to finish, so a tick
+        /// that finds another still running returns at once.
         /// </summary>
         private void rb10MessageRead_Tick(object state)
         {
             RB10RecvMSG rcvmsg;
             RB10RecvStatus retcode = RB10RecvStatus.Msg_OK;
 
-            // retcode is tested as flags. The loop ends on any status that carries Msg_QueueEmpty,
-            // after the data from that pass has been processed, or when the link stops.
-            do
+            if (!Monitor.TryEnter(_ticksync))
+                return;
+            try
             {
-                // Read RB10 channel message.
-                retcode = _rb10communication.ReadMessage(out rcvmsg);
-
-                // These three statuses end polling. Communication is stopped before subscribers
-                // hear of the failure. Polling resumes only when StartCommunication runs again, as
-                // it does on a Connected state change. Other statuses fall through.
-                if (retcode == RB10RecvStatus.Msg_IllegalOperation || retcode == RB10RecvStatus.Msg_ToLong || retcode == RB10RecvStatus.Msg_ToShort)
+                // retcode is tested as flags. The loop ends on any status that carries Msg_QueueEmpty,
+                // after the data from that pass has been processed, or when the link stops.
+                do
                 {
-                    //Stop communication timer.
-                    StopCommunication();
+                    // Read RB10 channel message.
+                    retcode = _rb10communication.ReadMessage(out rcvmsg);
 
-                    // Notification that communication failed and stop.
-                    OnCommunicationFailed("rb10MessageRead error: " + retcode.ToString());
-                    return;
-                }                
-                // An empty Data means nothing was read on this pass.
-                if (rcvmsg.Data.Length > 0)
-                {
-                    try
+                    // These three statuses end polling. Communication is stopped before subscribers
+                    // hear of the failure. Polling resumes only when StartCommunication runs again, as
+                    // it does on a Connected state change. Other statuses fall through.
+                    if (retcode == RB10RecvStatus.Msg_IllegalOperation || retcode == RB10RecvStatus.Msg_ToLong || retcode == RB10RecvStatus.Msg_ToShort)
                     {
-                        // Process response message.
-                        processRxMessage(rcvmsg.Data, rcvmsg.Timestamp);
-                    }
-                    catch (Exception ex)
-                    {
-                        // A packet that fails to parse stops polling the same way a read error
-                        // does, and the full exception text is passed on.
+                        //Stop communication timer.
                         StopCommunication();
-                        OnCommunicationFailed(ex.ToString());
-                        return;
-                    }
-                }
 
+                        // Notification that communication failed and stop.
+                        OnCommunicationFailed("rb10MessageRead error: " + retcode.ToString());
+                        return;
+                    }                
+                    // An empty Data means nothing was read on this pass.
+                    if (rcvmsg.Data.Length > 0)
+                    {
+                        try
+                        {
+                            // Process response message.
+                            processRxMessage(rcvmsg.Data, rcvmsg.Timestamp);
+                        }
+                        catch (Exception ex)
+                        {
+                            // A packet that fails to parse stops polling the same way a read error
+                            // does, and the full exception text is passed on.
+                            StopCommunication();
+                            OnCommunicationFailed(ex.ToString());
+                            return;
+                        }
+                    }
+
+                }
+                while (_rb10communication.Started && !Convert.ToBoolean(retcode & RB10RecvStatus.Msg_QueueEmpty));
             }
-            while (_rb10communication.Started && !Convert.ToBoolean(retcode & RB10RecvStatus.Msg_QueueEmpty));
+            finally
+            {
+                Monitor.Exit(_ticksync);
+            }
         }
 
         /// <summary>
