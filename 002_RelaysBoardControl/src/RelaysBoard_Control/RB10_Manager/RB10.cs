@@ -450,7 +450,7 @@ namespace RelaysBoard_Control.RB10_Manager
             ConnType = conntype;
 
             _rb10communication.PropertyChanged += _rb10communication_PropertyChanged;
-            _rb10communication.ConnectionStateChanged += _ftdiHandler_ConnectionStateChanged;
+            _rb10communication.ConnectionStateChanged += _rb10communication_ConnectionStateChanged;
             _rb10communication.SerialReadFailed += _rb10communication_SerialReadFailed;
 
             // Created stopped, with Infinite due time and period. Polling begins only in
@@ -469,7 +469,7 @@ namespace RelaysBoard_Control.RB10_Manager
             OnPropertyChanged(e.PropertyName);
         }
 
-        private void _ftdiHandler_ConnectionStateChanged(object sender, ConnectionState e)
+        private void _rb10communication_ConnectionStateChanged(object sender, ConnectionState e)
         {
             // Polling is started or stopped before the event is forwarded, so handlers already see
             // polling in the matching state.

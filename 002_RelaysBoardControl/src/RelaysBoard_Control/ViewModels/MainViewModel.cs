@@ -672,7 +672,7 @@ namespace RelaysBoard_Control.ViewModels
                 _rb10.Baud = FTD2XX_Constants.BAUDRATE.Baud115200;
                 // Handlers are attached before AutoConnect so that state changes raised during the
                 // connect attempt are delivered.
-                _rb10.ConnectionStateChanged += _ftdiHandler_ConnectionStateChanged;
+                _rb10.ConnectionStateChanged += _rb10_ConnectionStateChanged;
                 _rb10.CommunicationFailed += _rb10_CommunicationFailed;
                 _rb10.McuRebooted += _rb10_McuRebooted;
                 _rb10.TargetDescrFilter = Options.COMport;
@@ -682,7 +682,7 @@ namespace RelaysBoard_Control.ViewModels
             {
                 _rb10 = new RelaysBoard_Control.RB10_Manager.RB10(RelaysBoard_Control.DataEntities.SerialConnectionType.FTDI);
                 _rb10.Baud = FTD2XX_Constants.BAUDRATE.Baud115200;
-                _rb10.ConnectionStateChanged += _ftdiHandler_ConnectionStateChanged;
+                _rb10.ConnectionStateChanged += _rb10_ConnectionStateChanged;
                 _rb10.CommunicationFailed += _rb10_CommunicationFailed;
                 _rb10.McuRebooted += _rb10_McuRebooted;
                 _rb10.TargetDescrFilter = Constants.FTDI_PROGRAMMER_USBDESCTIPTION;
@@ -752,7 +752,7 @@ namespace RelaysBoard_Control.ViewModels
         /// fail at shutdown when Application.Current is null; exceptions inside the lambda are not
         /// caught here.
         /// </summary>
-        private void _ftdiHandler_ConnectionStateChanged(object sender, ConnectionState e)
+        private void _rb10_ConnectionStateChanged(object sender, ConnectionState e)
         {
             try
             {
