@@ -420,7 +420,7 @@ namespace FTDI_Handler
             FTD2XX_NET.FTDI.FT_STATUS ftStatus = FTD2XX_NET.FTDI.FT_STATUS.FT_OK;
             LastError.ErrCode = ErrorCodes.Err_OK;
 
-             var ftdiDeviceConnectedCount = new ArrayList();
+             var targetDescriptions = new ArrayList();
 
             FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList = new FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[(int)ftdiDeviceCount];
              // Populate our device list
@@ -439,7 +439,7 @@ namespace FTDI_Handler
                  for (uint i = 0; i < ftdiDeviceCount; i++)
                  {
                     if (ftdiDeviceList[i].Description.StartsWith(TargetDescrFilter))
-                        ftdiDeviceConnectedCount.Add(ftdiDeviceList[i].Description);
+                        targetDescriptions.Add(ftdiDeviceList[i].Description);
                  } 
              }
              else
@@ -448,7 +448,7 @@ namespace FTDI_Handler
                 return false;
              }
 
-            if (ftdiDeviceConnectedCount.Count == 0)
+            if (targetDescriptions.Count == 0)
              {
                 LastError.ErrCode = ErrorCodes.Err_Target_NotAttached;
                 // On failure the full device dump is kept so the caller can show what was found.
@@ -458,7 +458,7 @@ namespace FTDI_Handler
 
             // Exactly one match is required because the device is opened by its description text,
             // which cannot single out one of several boards with the same description.
-            if (ftdiDeviceConnectedCount.Count > 1)
+            if (targetDescriptions.Count > 1)
             {
                 LastError.ErrCode = ErrorCodes.Err_Target_ToManySameAttached;
                 LastError.FTDIList = ftdiListToText(ftdiDeviceList, ftdiDeviceCount);
@@ -467,7 +467,7 @@ namespace FTDI_Handler
 
             // Opens by description, not serial number, since only descriptions were collected
             // above.
-            ftStatus = Ftdi.OpenByDescription((string)ftdiDeviceConnectedCount[0]);
+            ftStatus = Ftdi.OpenByDescription((string)targetDescriptions[0]);
             if (ftStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
             {
                 LastError.ErrCode = ErrorCodes.Err_Target_CannotOpenDevice;
