@@ -52,7 +52,7 @@ namespace RelaysBoard_Control.RB10_Comm
             }
         }
 
-        public bool Connect(string s)
+        public bool Connect(string targetsn)
         {
             throw new NotImplementedException();
         }
@@ -208,27 +208,27 @@ namespace RelaysBoard_Control.RB10_Comm
                     if (rxqueue.Count == 0)
                         return RB10RecvStatus.Msg_QueueEmpty;
 
-                    int x = 0;
+                    int start = 0;
 
-                    // Frames always start at the head of the queue (x is 0) and end at the first
+                    // Frames always start at the head of the queue (start is 0) and end at the first
                     // terminator byte.
-                    int y = rxqueue.IndexOf(RB10PacketConst.Terminator, x);
+                    int end = rxqueue.IndexOf(RB10PacketConst.Terminator, start);
 
-                    if (y == -1)
+                    if (end == -1)
 
                         return RB10RecvStatus.Msg_QueueEmpty;
 
                     // The length includes the terminator; a terminator at index 4 gives a 5-byte
                     // message.
-                    int len = y - x + 1;
+                    int len = end - start + 1;
                     byte[] msg = new byte[len];
 
-                    if (x >= 0 && y >= 0)
+                    if (start >= 0 && end >= 0)
                     {
-                        rxqueue.CopyTo(x, msg, 0, len);
+                        rxqueue.CopyTo(start, msg, 0, len);
                         // Drops the consumed bytes, terminator included, so the next call starts
                         // at the following frame, also after a frame of the wrong length.
-                        rxqueue.RemoveRange(0, x + len);
+                        rxqueue.RemoveRange(0, start + len);
 
                         if (len < RB10PacketConst.MinimalPacketLength)
                             return RB10RecvStatus.Msg_ToShort;
