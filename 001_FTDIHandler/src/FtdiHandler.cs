@@ -257,7 +257,7 @@ namespace FTDI_Handler
             }
 
             // Allocate storage for device info list
-            FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList = new FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[(int) ftdiDeviceCount];
+            FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList = new FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[ftdiDeviceCount];
 
             // Populate our device list
             try
@@ -422,7 +422,7 @@ namespace FTDI_Handler
 
              var targetDescriptions = new ArrayList();
 
-            FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList = new FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[(int)ftdiDeviceCount];
+            FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList = new FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[ftdiDeviceCount];
              // Populate our device list
              try
              {
@@ -654,7 +654,7 @@ namespace FTDI_Handler
 
             // A 2 ms latency timer passes short replies to the host quickly instead of holding
             // them until the adapter's buffer fills.
-            if (Ftdi.SetLatency((byte)2) != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
+            if (Ftdi.SetLatency(2) != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
             {
                 return false;
             }

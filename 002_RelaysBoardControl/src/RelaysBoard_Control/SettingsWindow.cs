@@ -178,7 +178,7 @@ namespace RelaysBoard_Control
 			catch (Exception ex)
 			{
 				gridFWupdateInProgress.Visibility = Visibility.Hidden;
-				MessageBox.Show("An error occurs durring update" + Environment.NewLine + ex.Message.ToString(), "Relay Board Control", MessageBoxButton.OK, MessageBoxImage.Error);
+				MessageBox.Show("An error occurs durring update" + Environment.NewLine + ex.Message, "Relay Board Control", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 

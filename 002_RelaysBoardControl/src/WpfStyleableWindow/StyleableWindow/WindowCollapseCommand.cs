@@ -22,7 +22,7 @@ namespace WpfStyleableWindow.StyleableWindow {
         public void Execute(object parameter) {
             MainWindow window = parameter as MainWindow;
             // Any parameter other than a MainWindow does nothing and leaves Collapsed unchanged.
-            if ((object)window != null) {
+            if (window != null) {
                 // The state lives in this command, not the window, so the first call always
                 // collapses.
                 if (!Collapsed) {
