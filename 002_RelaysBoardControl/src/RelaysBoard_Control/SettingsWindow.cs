@@ -125,9 +125,7 @@ namespace RelaysBoard_Control
 			if ((!dlg.ShowDialog()) == true) return;
 
 			FWSourceType resource = FWSourceType.NON;
-			string ext = string.Empty;
-
-			ext = Path.GetExtension(dlg.FileName);
+			string ext = Path.GetExtension(dlg.FileName);
 			// Extensions are compared in upper case, so ".Hex" and ".hex" both match.
 			if (ext.ToUpper()==".BIN")  {resource = FWSourceType.BIN; }
 			else if (ext.ToUpper() == ".HEX") { resource = FWSourceType.STM_HEX; }

@@ -26,18 +26,14 @@ namespace WpfStyleableWindow.StyleableWindow {
                 // The state lives in this command, not the window, so the first call always
                 // collapses.
                 if (!Collapsed) {
-                    double t;
                     Collapsed = true;
                     // Height, MaxHeight and MinHeight all become 126, which pins the height so it
                     // cannot be resized.
-                    window.MaxHeight = t = window.Height = 126;
-                    window.MinHeight = t;
+                    window.MinHeight = window.MaxHeight = window.Height = 126;
                     window.mainContent.Content = window.Views["SmallView"];
                 } else {
-                    double t;
                     Collapsed = false;
-                    window.MaxHeight = t = window.Height = 530;
-                    window.MinHeight = t;
+                    window.MinHeight = window.MaxHeight = window.Height = 530;
                     window.mainContent.Content = window.Views["FullView"];
                 }
                 window.UpdateLayout();
