@@ -34,7 +34,7 @@ namespace FTDI_Handler
         protected byte StopBits { get; set; }
         public byte Parity { get; set; }
         public FTD2XX_Constants.BAUDRATE Baud { get; set; } = FTD2XX_Constants.BAUDRATE.Baud115200;
-        protected byte DataBits { get; set; } = 8;
+        protected byte DataBits { get; set; } = FTDI.FT_DATA_BITS.FT_BITS_8;
         protected uint ReadTimeout { get; set; } = 1000;
         protected uint WriteTimeout { get; set; } = 1000;
         public string TargetDescrFilter {private get; set; } = string.Empty;   //ftdi Description filter (e.g. "Arduino") for narrowing connection
@@ -132,7 +132,7 @@ namespace FTDI_Handler
         public void Disconnect()   
         {
             // Stops any polling started by AutoConnect.
-            _tmrFTDIcheck?.Change(-1, -1);
+            _tmrFTDIcheck?.Change(Timeout.Infinite, Timeout.Infinite);
             ConnectedDescription = "NOT CONNECTED";
             ConnectedSN = string.Empty;
             _connState = ConnectionState.Disconnected;
@@ -505,7 +505,7 @@ namespace FTDI_Handler
         {
             // Stop the timer while this check runs, so a slow device query cannot let the next
             // tick start and overlap with this one. It is re-armed at the end.
-            _tmrFTDIcheck.Change(-1, -1);
+            _tmrFTDIcheck.Change(Timeout.Infinite, Timeout.Infinite);
             //detect device count
             uint ftdiDeviceCount = 0;
 
