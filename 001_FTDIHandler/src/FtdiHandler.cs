@@ -28,6 +28,10 @@ namespace FTDI_Handler
         /// thread-pool threads.
         /// </summary>
         private Timer _tmrFTDIcheck;
+        // Set by AutoConnect, cleared by Disconnect; a check rearms the timer only while it is set.
+        // Both take the lock on _pollingSync, since the timer field is null until AutoConnect runs.
+        private bool _polling;
+        private readonly object _pollingSync = new object();
 
         #region Properties
         
@@ -131,8 +135,12 @@ namespace FTDI_Handler
 
         public void Disconnect()   
         {
-            // Stops any polling started by AutoConnect.
-            _tmrFTDIcheck?.Change(Timeout.Infinite, Timeout.Infinite);
+            // Stops any polling started by AutoConnect, so a pending or running check cannot rearm it.
+            lock (_pollingSync)
+            {
+                _polling = false;
+                _tmrFTDIcheck?.Change(Timeout.Infinite, Timeout.Infinite);
+            }
             ConnectedDescription = "NOT CONNECTED";
             ConnectedSN = string.Empty;
             _connState = ConnectionState.Disconnected;
@@ -226,6 +234,7 @@ namespace FTDI_Handler
             // any device is present. The timer is armed only once the field holds it, since each
             // check uses the field; the first check then runs at once on a thread-pool thread, so
             // events from polling are raised there, not on the caller's thread.
+            _polling = true;
             _tmrFTDIcheck = new Timer(ftdiAutoCheck, null, Timeout.Infinite, 1000);
             _tmrFTDIcheck.Change(0, 1000) ; //check every seconds
         }
@@ -612,8 +621,10 @@ namespace FTDI_Handler
             }
 
             // Re-arm only after the whole check, so there is one second between the end of one
-            // check and the start of the next.
-            _tmrFTDIcheck.Change(1000, 1000);
+            // check and the start of the next; not when Disconnect stopped polling while it ran.
+            lock (_pollingSync)
+                if (_polling)
+                    _tmrFTDIcheck.Change(1000, 1000);
         }
 
 

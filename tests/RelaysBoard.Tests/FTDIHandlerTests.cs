@@ -90,9 +90,23 @@ namespace RelaysBoard.Tests
             Assert.Equal(ConnectionState.Connected, Next(states));
             Assert.Equal("RB001", handler.ConnectedSN);
 
+            // Disconnect while a check runs, here from the check's own Disconnected event, leaves
+            // polling off: a board plugged afterwards is not opened.
+            bool stopped = false;
+            handler.ConnectionStateChanged += (s, e) =>
+            {
+                if (e == ConnectionState.Disconnected && !stopped)
+                {
+                    stopped = true;
+                    handler.Disconnect();
+                }
+            };
             UsbBus.Unplug(board);
             Assert.Equal(ConnectionState.Disconnected, Next(states));
-            handler.Disconnect();
+            Assert.Equal(ConnectionState.Disconnected, Next(states));
+            UsbBus.Plug("Relay-Board-RDP", "RB001");
+            ConnectionState later;
+            Assert.False(states.TryTake(out later, TimeSpan.FromSeconds(3)), "polling went on after Disconnect");
         }
 
         [Fact]
